@@ -1,0 +1,39 @@
+using System;
+using Microsoft.Data.SqlClient;
+
+namespace Mimerex
+{
+    public class GarteMex
+    {
+        public const string CurrentGarteMex = "111dev";
+        public const string CurrentMimerexVersion = "MIMEREX 11.1 DEV";
+
+        public static bool CheckDbVersion(SqlConnection con, out string errMsg)
+        {
+            string sV = "";
+            using (var cmd = new SqlCommand("SELECT * FROM tDb", con))
+            using (var reader = cmd.ExecuteReader())
+            {
+                // Only the first row of tDb is read. A missing or non-int iDbVersion becomes 0 and
+                // then fails the check as "0".
+                reader.Read();
+                int iDbVersion = (reader["iDbVersion"] as int?).GetValueOrDefault();
+                // A value of 100 means the text Version column holds the real version. Any other
+                // number is compared as its decimal string.
+                if (iDbVersion == 100)
+                    sV = reader["Version"].ToString();
+                else
+                    sV = string.Format("{0}", iDbVersion);
+            }
+            // The comparison is exact and case-sensitive.
+            if (sV != CurrentGarteMex)
+            {
+                errMsg = string.Format("Error: Database is version {0}, program requires version {1}", sV, CurrentGarteMex);
+                return false;
+            }
+
+            errMsg = "";
+            return true;
+        }
+    }
+}
