@@ -15,17 +15,17 @@ namespace Mimerex.ImportUsersCsv
     {
         public CmdLine()
         {
-            AddParam("csv", (int)CmdParam.CmdCSV);
-            AddParam("db", (int)CmdParam.CmdDB);
-            AddParam("server", (int)CmdParam.CmdSRV);
-            AddParam("con", (int)CmdParam.CmdCON);
-            AddParam("cols", (int)CmdParam.CmdCols);
-            AddParam("key", (int)CmdParam.CmdKey);
-            AddParam("nohdrs", (int)CmdParam.CmdNoHeaders);
-            AddParam("add", (int)CmdParam.CmdAdd);
-            AddParam("remove", (int)CmdParam.CmdRemove);
-            AddParam("help", (int)CmdParam.CmdHelp);
-            AddParam("utcdate", (int)CmdParam.CmdUTCDate);
+            AddParam("csv", (int)CmdParam.csv);
+            AddParam("db", (int)CmdParam.db);
+            AddParam("server", (int)CmdParam.server);
+            AddParam("con", (int)CmdParam.con);
+            AddParam("cols", (int)CmdParam.cols);
+            AddParam("key", (int)CmdParam.key);
+            AddParam("nohdrs", (int)CmdParam.nohdrs);
+            AddParam("add", (int)CmdParam.add);
+            AddParam("remove", (int)CmdParam.remove);
+            AddParam("help", (int)CmdParam.help);
+            AddParam("utcdate", (int)CmdParam.utcdate);
         }
 
         /// <summary>
