@@ -44,7 +44,7 @@ namespace Mimerex.Tests
         /// <summary>A program of the suite as built in this configuration, e.g. Exe("001_ImportPortraitsFiles", "ImportPortraitsFiles").</summary>
         public static string Exe(string part, string name)
         {
-            string configuration = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Parent.Name;
+            string configuration = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name;
             return Repo(Path.Combine(part, "bin", configuration, "net48", name + ".exe"));
         }
 

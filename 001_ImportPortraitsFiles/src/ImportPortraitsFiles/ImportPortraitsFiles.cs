@@ -223,15 +223,16 @@ name.
                 {
                     // The e-mail is the file name with its last four characters dropped, which
                     // relies on the "*.jpg" search pattern.
-                    int startChar = fileName.LastIndexOf('\\') + 1;
+                    int startChar = fileName.Replace(Path.DirectorySeparatorChar, '\\').LastIndexOf('\\') + 1;
                     int nameLength = fileName.Length - startChar - 4; // 4 = .jpg length
                     p = new Person(fileName.Substring(startChar, nameLength), fileName);
                 }
                 else
                 {
-                    // Matching runs on the part of the path after the root folder, so
-                    // "root\dom\jsmith.jpg" gives domain "dom" and login "jsmith".
-                    Match m = regex.Match(fileName.Substring(CmdLine[CmdParam.path].Value.Length));
+                    // Matching runs on the part of the path after the root folder, with the
+                    // platform's separator read as '\', so "root\dom\jsmith.jpg" (or
+                    // "root/dom/jsmith.jpg") gives domain "dom" and login "jsmith".
+                    Match m = regex.Match(fileName.Substring(CmdLine[CmdParam.path].Value.Length).Replace(Path.DirectorySeparatorChar, '\\'));
                     if (m.Success)
                     {
                         p = new Person(m.Groups[1].Value, m.Groups[2].Value, fileName);
