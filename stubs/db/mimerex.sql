@@ -80,7 +80,7 @@ CREATE TABLE tColumn (
     bUseColumnValue BIT NOT NULL DEFAULT 0,
     nOrder INT NULL,
     Removed DATETIME NULL,
-    Type VARCHAR(50) NULL
+    Type VARCHAR(50) NULL DEFAULT ''
 );
 
 CREATE TABLE tRole (
