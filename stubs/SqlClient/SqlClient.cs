@@ -40,13 +40,13 @@ namespace Microsoft.Data.SqlClient
                     case "integrated security":
                         if (value.Equals("true", StringComparison.OrdinalIgnoreCase) || value.Equals("sspi", StringComparison.OrdinalIgnoreCase))
                         {
-                            b.Server = "/run/mysqld/mysqld.sock";
                             b.ConnectionProtocol = MySqlConnectionProtocol.UnixSocket;
                             b.UserID = Environment.UserName;
                         }
                         break;
                 }
             }
+            // The socket, whichever of Data Source and Integrated Security comes first.
             if (b.ConnectionProtocol == MySqlConnectionProtocol.UnixSocket)
                 b.Server = "/run/mysqld/mysqld.sock";
             return b.ConnectionString;
