@@ -42,15 +42,21 @@ namespace Mimerex.Tests
         [Fact]
         public void UpdatesUsersByLogin()
         {
+            db.Sql("update tPerson set liPersonManagerPersonId=3 where sPersonLogin='anna'"); // no ManagerID column: it stays
             var r = Run("AdGUID,Login,FirstName,LastName,FullName,Email,Phone,Department,Company\n" +
                 ",anna,Anna,Novak,,anna@x.cz,\"+420 1,2\",Sales,Acme\n" +
                 ",fred,Fred,Flint,Fred F,,,,\n", "/csv users.csv");
             Assert.Equal(0, r.Code);
-            Assert.Equal("Anna Novak\tAnna\tNovak\tanna@x.cz\t+420 1,2\tSales\tAcme", Person("anna",
-                "sPerson, sFirstName, sLastName, sPersonEmail, sPersonPhone, sPersonDepartment, (select sAccount from tAccount where iAccountId=liAccountId)"));
+            Assert.Equal("Anna Novak\tAnna\tNovak\tanna@x.cz\t+420 1,2\tSales\tAcme\t3", Person("anna",
+                "sPerson, sFirstName, sLastName, sPersonEmail, sPersonPhone, sPersonDepartment, (select sAccount from tAccount where iAccountId=liAccountId), liPersonManagerPersonId"));
             // The old AdGUID decides (every SET reads the old row): the login moves to SamAccountName.
             Assert.Equal("Fred F\tNULL\tfred\tNULL", Person("fred", "sPerson, sPersonLogin, SamAccountName, sPersonAdGuid"));
             Assert.Equal("Old", Person("bob", "sPerson"));
+
+            // No Company column: the account stays; fred is found by the SamAccountName his login moved to.
+            Assert.Equal(0, Run("Login,FullName\nanna,Anna N\nfred,Fred G\n", "/csv users.csv").Code);
+            Assert.Equal("Anna N\tAcme", Person("anna", "sPerson, (select sAccount from tAccount where iAccountId=liAccountId)"));
+            Assert.Equal("Fred G", Person("fred", "sPerson"));
         }
 
         [Fact]

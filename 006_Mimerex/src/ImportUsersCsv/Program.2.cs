@@ -457,7 +457,10 @@ ImportUsersCSV /csv ""D:\data.csv"" /server server\sql2005 /db mimerex
 
                             //First line CSV has header -> skip it.
                             if(nLineCnt == 0 && !CmdLine[CmdParam.nohdrs].IsPresent)
+                            {
                                 sr.GetCSVLine();
+                                nLineCnt++;
+                            }
 
                             cmd.CommandText = Program.GetInsertCommand();
                             //Copy sr records to tmp table
@@ -659,15 +662,17 @@ where p.dPersonRemoved is not null
             cmd.CommandType = CommandType.Text;
             // Managers and delegates are found by the CSV ID column, not by key. A delegate must
             // also have the same Company as the person, with two empty companies counting as
-            // equal. If there is no match, the left join sets the link to null.
+            // equal. If there is no match, the left join sets the link to null. A link whose column
+            // the CSV lacks is left as it is.
             cmd.CommandText = String.Format(
 @"update p 
-set p.liPersonManagerPersonId=m.PersonId,
-	p.liPersonDelegatePersonId=d.PersonId
+set p.liPersonManagerPersonId={1},
+	p.liPersonDelegatePersonId={2}
 from tPerson p
 	join {0} i on i.PersonId=p.iPersonId
 	left join {0} m on m.ID=i.ManagerID
-	left join {0} d on d.ID=i.DelegateID and isnull(d.Company,'')=isnull(i.Company,'')", Program.TmpTable);
+	left join {0} d on d.ID=i.DelegateID and isnull(d.Company,'')=isnull(i.Company,'')", Program.TmpTable,
+                CsvColumns.ContainsKey(15) ? "m.PersonId" : "p.liPersonManagerPersonId", CsvColumns.ContainsKey(17) ? "d.PersonId" : "p.liPersonDelegatePersonId");
             cmd.ExecuteNonQuery();
         }
 
@@ -743,6 +748,7 @@ where (i.ManagerID is not null and m.ID is null)
 from tPerson p 
     left join {0} i on {2} 
 where i.[{1}] is null 
+    and p.dPersonRemoved is null
     and p.bPersonSystem=0 
     and p.bPersonGuest=0
     AND p.PersonBehaviorId = 1", Program.TmpTable, KeyCol.idName, KeyCol.WhereCondition);
@@ -946,16 +952,17 @@ where p.iPersonId is null", cols, vals, Program.TmpTable, KeyCol.WhereCondition)
             // Drops the trailing comma left by the loop; this relies on at least one column being
             // set.
             sQCols = sQCols.TrimEnd(new char[] { ',' });
+            // Without a Company column the account link is left as it is.
             cmd.CommandText = string.Format(@"update p set 
     {3},
-    p.liAccountId=ac.iAccountId        
+    p.liAccountId={2}        
 from tPerson p 
-    join {0} i on i.[{1}]=p.{2}
+    join {0} i on {1}
     left join tAccount ac on lower(ac.sAccount)=lower(i.[Company])
 where p.bPersonSystem=0
     and p.bPersonGuest=0
     AND p.PersonBehaviorId=1
-", Program.TmpTable, KeyCol.idName, KeyCol.sqlname, sQCols);
+", Program.TmpTable, KeyCol.WhereCondition, CsvColumns.ContainsKey(11) ? "ac.iAccountId" : "p.liAccountId", sQCols);
             cmd.ExecuteNonQuery();
 
             UpdatePeopleByCSVCustom(cmd);
