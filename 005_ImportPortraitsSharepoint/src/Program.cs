@@ -318,9 +318,8 @@ name.
                 checkPortalUrlFor365();
                 Log(@"Office365 mode: {0}", office365 ? "yes" : "no");
 
-                // When the mode is unknown, portalLoginType is never assigned here, so it keeps
-                // its default, the first enum member (forms365). createNewWebClient later switches
-                // on that value.
+                // When the mode is unknown, portalLoginType is assigned later by TryAllLoginModes,
+                // to the sign-in that worked. createNewWebClient later switches on that value.
                 if (loginModeKnown) {
                     checkPortalLoginType(authMode);
                     Log(@"Portal login type: {0}", portalLoginType.ToString());
@@ -473,7 +472,8 @@ name.
         /// <summary>
         /// Tries current-user Windows credentials, then the Authentication.asmx forms login, then
         /// claims sign-in, in that order. Every failure, including a wrong password, is swallowed
-        /// so the next mode is tried. Null means none of the three returned list items.
+        /// so the next mode is tried. Null means none of the three returned list items; otherwise
+        /// portalLoginType is set to the mode that returned them.
         /// </summary>
         private static XmlNode TryAllLoginModes(ImportPortraitsSharepoint.SharePoint.Lists.Lists client, ImportPortraitsSharepoint.SharePoint.UserProfileService.UserProfileService profile, ImportPortraitsSharepoint.SharePoint.Authentication.Authentication authClient, string portalUrl, XmlElement view) {
             XmlNode listItems;
@@ -482,6 +482,7 @@ name.
                 profile.Credentials = CredentialCache.DefaultCredentials;
                 listItems = client.GetListItems("UserInfo", string.Empty, null, view, "1000", null, null);
                 if (listItems != null) {
+                    portalLoginType = loginType.windows;
                     return listItems;
                 }
             }
@@ -498,6 +499,7 @@ name.
                 profile.CookieContainer = authClient.CookieContainer;
                 listItems = client.GetListItems("UserInfo", string.Empty, null, view, "1000", null, null);
                 if (listItems != null) {
+                    portalLoginType = loginType.forms;
                     return listItems;
                 }
             }
@@ -512,6 +514,7 @@ name.
                 profile.CookieContainer = claimsHelper.CookieContainer;
                 listItems = client.GetListItems("UserInfo", string.Empty, null, view, "1000", null, null);
                 if (listItems != null) {
+                    portalLoginType = loginType.forms365;
                     return listItems;
                 }
             }
@@ -545,8 +548,8 @@ name.
                                     string name = person.Attributes.GetNamedItem("ows_Name").InnerText;
                                     // get the email for matching
                                     XmlNode email = person.Attributes.GetNamedItem("ows_EMail");
-                                    // A missing e-mail attribute becomes an empty string, and that
-                                    // is what gets bound to @email.
+                                    // A missing e-mail attribute becomes an empty string, which is
+                                    // bound to @email and matches nobody by e-mail.
                                     string emailVal = email == null ? string.Empty : email.InnerText;
                                     // get the Title of user for better info in log
                                     XmlNode title = person.Attributes.GetNamedItem("ows_Title");
@@ -555,8 +558,10 @@ name.
                                     string pictureUrl = null;
                                     byte[] profileBinary = new byte[0];
                                     string hash = string.Empty;
+                                    bool profileRead = false;
                                     try {
                                         ImportPortraitsSharepoint.SharePoint.UserProfileService.PropertyData profileProperty = profile.GetUserPropertyByAccountName(name, "PictureUrl");
+                                        profileRead = true;
                                         if (profileProperty.Values.Count() > 0) {
                                             pictureUrl = profileProperty.Values[0].Value.ToString();
                                         }
@@ -565,12 +570,18 @@ name.
                                             pictureUrl = person.Attributes.GetNamedItem("ows_Picture").InnerText;
                                         }
                                     }
-                                    catch (Exception) {
+                                    catch (Exception exc) {
                                         // On Office 365 a lookup failure clears the login, so the
-                                        // DB match falls back to e-mail only.
+                                        // DB match falls back to e-mail only. On premises, when
+                                        // the profile service call itself failed, the user is
+                                        // skipped and a stored portrait is left as it was.
                                         if (office365) {
                                             // If user don't exist, office365 will still return it as correct so we must clear name
                                             name = string.Empty;
+                                        } else if (!profileRead) {
+                                            Log(@"Getting picture URL failed: {0}", exc.Message);
+                                            WriteProgress(++done, count);
+                                            continue;
                                         }
                                     }
                                     // When no URL was found, profileBinary stays empty and hash
@@ -652,7 +663,7 @@ name.
 
                                         // email
                                         querystring += @"SELECT iPersonId
-                                                FROM (select iPersonId as id from tPerson P where (P.sPersonEmail = @email OR P.Email2 = @email)) PFL
+                                                FROM (select iPersonId as id from tPerson P where @email <> '' AND (P.sPersonEmail = @email OR P.Email2 = @email)) PFL
                                                 INNER JOIN tPerson P ON P.iPersonId = PFL.id
                                             ) PFL
                                         ) 

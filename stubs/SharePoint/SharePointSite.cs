@@ -1,11 +1,13 @@
 // STAND-IN of a SharePoint site for the tests and tries of part 005 (ImportPortraitsSharepoint): the
 // web services the program calls (Authentication.asmx, Lists.asmx, UserProfileService.asmx), the
 // users' pictures, a security token service (/extSTS.srf) and the claims sign-in page.
-//   mono SharePointSite.exe <port> <users file> windows|forms|unknown|office365
+//   mono SharePointSite.exe <port> <users file> windows|forms|unknown|unknown-windows|office365
 // The users file has one user a line, read at each request: account;title;e-mail;password;picture file
-// (the picture file empty when the user has none).
-// windows answers any request; forms and unknown answer only requests with the cookie that Login or
-// the claims sign-in set (unknown fails Mode); office365 only those with the claims sign-in's cookies.
+// (the picture file empty when the user has none), and a sixth field, any text, for a user with no
+// user profile.
+// windows and unknown-windows answer any request; forms and unknown answer only requests with the
+// cookie that Login or the claims sign-in set (unknown and unknown-windows fail Mode); office365 only
+// those with the claims sign-in's cookies.
 // Authentication.asmx answers under any path; the other services only at the root site.
 using System;
 using System.Collections.Generic;
@@ -29,8 +31,8 @@ namespace SharePointSite
 
         static int Main(string[] args)
         {
-            if (args.Length != 3 || !new[] { "windows", "forms", "unknown", "office365" }.Contains(args[2])) {
-                Console.Error.WriteLine("usage: SharePointSite.exe <port> <users file> windows|forms|unknown|office365");
+            if (args.Length != 3 || !new[] { "windows", "forms", "unknown", "unknown-windows", "office365" }.Contains(args[2])) {
+                Console.Error.WriteLine("usage: SharePointSite.exe <port> <users file> windows|forms|unknown|unknown-windows|office365");
                 return 1;
             }
             usersFile = args[1];
@@ -98,7 +100,7 @@ namespace SharePointSite
                 return;
             }
             if (path.EndsWith("/_vti_bin/Authentication.asmx") && op?.LocalName == "Mode") {
-                if (mode == "unknown") {
+                if (mode.StartsWith("unknown")) {
                     Fault(res, "Mode is not available.");
                 } else {
                     Soap(res, Sp, "Mode", mode == "windows" ? "Windows" : "Forms");
@@ -107,7 +109,7 @@ namespace SharePointSite
             }
             if (path.EndsWith("/_vti_bin/Authentication.asmx") && op?.LocalName == "Login") {
                 string code = "NoError";
-                if (mode == "windows" || mode == "office365") {
+                if (mode.EndsWith("windows") || mode == "office365") {
                     code = "NotInFormsAuthenticationMode";
                 } else if (User(op["username"]?.InnerText, op["password"]?.InnerText) == null) {
                     code = "PasswordNotMatch";
@@ -118,7 +120,7 @@ namespace SharePointSite
                 return;
             }
 
-            if (mode != "windows" && !(sessions.Contains(req.Cookies["FedAuth"]?.Value ?? "") && (mode != "office365" || req.Cookies["rtFa"] != null))) {
+            if (!mode.EndsWith("windows") && !(sessions.Contains(req.Cookies["FedAuth"]?.Value ?? "") && (mode != "office365" || req.Cookies["rtFa"] != null))) {
                 res.StatusCode = 403;
                 return;
             }
@@ -134,7 +136,7 @@ namespace SharePointSite
                 return;
             }
             if (path == "/_vti_bin/UserProfileService.asmx" && op?.LocalName == "GetUserPropertyByAccountName") {
-                string[] user = Users().FirstOrDefault(u => string.Equals(u[0], op["accountName"]?.InnerText, StringComparison.OrdinalIgnoreCase));
+                string[] user = Users().FirstOrDefault(u => string.Equals(u[0], op["accountName"]?.InnerText, StringComparison.OrdinalIgnoreCase) && u.Length < 6);
                 if (user == null || op["propertyName"]?.InnerText != "PictureUrl") {
                     Fault(res, user == null ? "A user with the account name " + op["accountName"]?.InnerText + " could not be found." : "Property Not Found");
                     return;

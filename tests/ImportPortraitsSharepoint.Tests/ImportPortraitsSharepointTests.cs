@@ -96,14 +96,18 @@ namespace Mimerex.Tests
             using (var db = Db())
             using (var site = new Site("windows"))
             {
+                // a site user with no e-mail is not matched to Dave by his empty second e-mail
+                db.Sql("update tPerson set Email2 = '' where sPerson = 'Dave'");
+                string users = Path.Combine(site.Dir, "users.txt");
+                File.AppendAllText(users, "DOM\\ann;Ann Grey;;pw1;jsmith.jpg\n");
                 var r = site.Run(db, Import);
                 Assert.Equal((0, ""), (r.Code, r.Output.Trim()));
                 Assert.Equal(new[] { site.Portrait("jsmith"), site.Portrait("bob"), site.Portrait("carol"), "-" }, Portraits(db));
 
-                // the same hash: John's portrait is not rewritten; Bob's picture is gone: cleared
+                // the same hash: John's portrait is not rewritten; Bob's picture is gone: cleared;
+                // Carol's profile can't be read: her portrait stays
                 db.Sql("update tPerson set PersonPortrait = 0x00 where sPerson = 'John'");
-                string users = Path.Combine(site.Dir, "users.txt");
-                File.WriteAllText(users, File.ReadAllText(users).Replace("bob.jpg", ""));
+                File.WriteAllText(users, File.ReadAllText(users).Replace("bob.jpg", "").Replace("carol.jpg", "carol.jpg;no profile"));
                 Assert.Equal(0, site.Run(db, Import).Code);
                 Assert.Equal(new[] { "00 " + site.Portrait("jsmith").Split(' ')[1], "-", site.Portrait("carol"), "-" }, Portraits(db));
             }
@@ -112,7 +116,8 @@ namespace Mimerex.Tests
         [Theory]
         [InlineData("forms", "/username DOM\\jsmith /password pw1")]
         [InlineData("forms", "/username DOM\\jsmith /password bad")]
-        [InlineData("unknown", "/username DOM\\jsmith /password pw1")] // every sign-in in turn: the list through Login, the pictures through the claims sign-in
+        [InlineData("unknown", "/username DOM\\jsmith /password pw1")] // every sign-in in turn: the list and the pictures through Login
+        [InlineData("unknown-windows", "")] // the current user, the first sign-in tried
         [InlineData("office365", "/office365 /username john@x.test /password pw1")]
         [InlineData("office365", "/office365 /username john@x.test /password bad")]
         public void SignInImportsOrRefusesAWrongPassword(string mode, string args)
@@ -121,7 +126,7 @@ namespace Mimerex.Tests
             using (var site = new Site(mode))
             {
                 var r = site.Run(db, Import + args);
-                bool ok = args.EndsWith("pw1");
+                bool ok = !args.EndsWith("bad");
                 Assert.Equal((0, ok ? "" : "Username or password is not correct."), (r.Code, r.Output.Trim()));
                 Assert.Equal(ok ? new[] { site.Portrait("jsmith"), site.Portrait("bob"), site.Portrait("carol"), "-" } : new[] { "-", "-", "-", "-" }, Portraits(db));
             }
