@@ -244,7 +244,7 @@ name.
                     {
                         // The image is decoded and re-encoded as JPEG, so the stored bytes and
                         // hash come from the re-encoded image rather than the raw file.
-                        System.Drawing.Image img = System.Drawing.Image.FromFile(fileName);
+                        using (System.Drawing.Image img = System.Drawing.Image.FromFile(fileName))
                         using (System.IO.MemoryStream memoryStream = new System.IO.MemoryStream())
                         {
                             img.Save(memoryStream, System.Drawing.Imaging.ImageFormat.Jpeg);
