@@ -16,10 +16,9 @@ namespace Mimerex
 			{
 				using (var reader = cmd.ExecuteReader())
 				{
-					reader.Read();
-					// A NULL or non-int column gives 0, so the check then fails against the
-					// expected text; only the first row of tDb is read.
-					int iDbVersion = (reader["iDbVersion"] as int?).GetValueOrDefault();
+					// An empty tDb, a NULL or a non-int column gives 0, so the check then fails
+					// against the expected text; only the first row of tDb is read.
+					int iDbVersion = reader.Read() ? (reader["iDbVersion"] as int?).GetValueOrDefault() : 0;
 
 					// Version 100 stores its version as text in the Version column instead.
 					if (iDbVersion == 100)

@@ -14,10 +14,9 @@ namespace Mimerex
             using (var cmd = new SqlCommand("SELECT * FROM tDb", con))
             using (var reader = cmd.ExecuteReader())
             {
-                // Only the first row of tDb is read. A missing or non-int iDbVersion becomes 0 and
-                // then fails the check as "0".
-                reader.Read();
-                int iDbVersion = (reader["iDbVersion"] as int?).GetValueOrDefault();
+                // Only the first row of tDb is read. An empty tDb, or a missing or non-int
+                // iDbVersion, becomes 0 and then fails the check as "0".
+                int iDbVersion = reader.Read() ? (reader["iDbVersion"] as int?).GetValueOrDefault() : 0;
                 // A value of 100 means the text Version column holds the real version. Any other
                 // number is compared as its decimal string.
                 if (iDbVersion == 100)

@@ -18,9 +18,8 @@ namespace Mimerex
             using (SqlDataReader rdr = cmd.ExecuteReader())
             {
                 // Only the first row of tDb is read.
-                rdr.Read();
-                // A missing or non-integer iDbVersion counts as 0.
-                int dbVersion = rdr["iDbVersion"] as int? ?? 0;
+                // An empty tDb, or a missing or non-integer iDbVersion, counts as 0.
+                int dbVersion = rdr.Read() ? (rdr["iDbVersion"] as int? ?? 0) : 0;
                 switch (dbVersion)
                 {
                     // For iDbVersion 100 the text Version column is compared; any other value is
