@@ -672,17 +672,16 @@ from tPerson p
 	join {0} i on i.PersonId=p.iPersonId
 	left join {0} m on m.ID=i.ManagerID
 	left join {0} d on d.ID=i.DelegateID and isnull(d.Company,'')=isnull(i.Company,'')", Program.TmpTable,
-                CsvColumns.ContainsKey(15) ? "m.PersonId" : "p.liPersonManagerPersonId", CsvColumns.ContainsKey(17) ? "d.PersonId" : "p.liPersonDelegatePersonId");
+                CsvColumns.ContainsKey((int)MimerexCol.AcId.ManagerID) ? "m.PersonId" : "p.liPersonManagerPersonId", CsvColumns.ContainsKey((int)MimerexCol.AcId.DelegateID) ? "d.PersonId" : "p.liPersonDelegatePersonId");
             cmd.ExecuteNonQuery();
         }
 
         private static bool CheckFirstLastName()
         {
-            // The numbers are MimerexCol ids: 1 is FullName, 21 is FirstName and 22 is LastName,
-            // as the constructor calls suggest. Either FullName or both name parts are required.
-            if (CsvColumns.ContainsKey(1))  //FullName
+            // Either FullName or both name parts are required.
+            if (CsvColumns.ContainsKey((int)MimerexCol.AcId.FullName))  //FullName
                 return true;
-            if(CsvColumns.ContainsKey(21) && CsvColumns.ContainsKey(22))    //FirstName & LastName columns
+            if(CsvColumns.ContainsKey((int)MimerexCol.AcId.FirstName) && CsvColumns.ContainsKey((int)MimerexCol.AcId.LastName))    //FirstName & LastName columns
                 return true;
 
             WriteRedLine(string.Format("Error: {0} and {1} or {2} is missing in CSV.", MimerexCol.AcId.FirstName.ToString(), MimerexCol.AcId.LastName.ToString(), MimerexCol.AcId.FullName.ToString()));
@@ -829,21 +828,21 @@ group by i.Company", Program.TmpTable, includeNewUsers ? "" : "and i.PersonId is
                     }
                 }
             }
-            // Ids 10, 1, 25 and 26 are IsAccountDisabled, FullName, IsHidden and IsShared. When
-            // absent, they get default values in the same order in vals.
-            if (!CsvColumns.ContainsKey(10))
+            // IsAccountDisabled, FullName, IsHidden and IsShared, when absent, get default values
+            // in the same order in vals.
+            if (!CsvColumns.ContainsKey((int)MimerexCol.AcId.IsAccountDisabled))
             {
                 cols += String.Format("{0},", MimerexSupportedCols[MimerexCol.AcId.IsAccountDisabled.ToString().ToLower()].sqlname);
             }
-            if (!CsvColumns.ContainsKey(1))
+            if (!CsvColumns.ContainsKey((int)MimerexCol.AcId.FullName))
             {
                 cols += String.Format("{0},", MimerexSupportedCols[MimerexCol.AcId.FullName.ToString().ToLower()].sqlname);
             }
-            if (!CsvColumns.ContainsKey(25))    //bHidden
+            if (!CsvColumns.ContainsKey((int)MimerexCol.AcId.IsHidden))    //bHidden
             {
                 cols += String.Format("{0},", MimerexSupportedCols[MimerexCol.AcId.IsHidden.ToString().ToLower()].sqlname);
             }
-            if (!CsvColumns.ContainsKey(26))    //bPersonShared
+            if (!CsvColumns.ContainsKey((int)MimerexCol.AcId.IsShared))    //bPersonShared
             {
                 cols += String.Format("{0},", MimerexSupportedCols[MimerexCol.AcId.IsShared.ToString().ToLower()].sqlname);
             }
@@ -854,17 +853,17 @@ group by i.Company", Program.TmpTable, includeNewUsers ? "" : "and i.PersonId is
             {
                 if (col.sqlname != null)
                 {
-                    if (col.id == 1)    //PersonName JUST sPerson column
+                    if (col.id == (int)MimerexCol.AcId.FullName)    //PersonName JUST sPerson column
                     {
                         //1) i.FirstName+' '+i.LastName in case ID=1 (FullName) null or empty
                         vals += String.Format("case when isnull(i.[{0}],'')='' then i.[{1}] + ' ' + i.[{2}] else i.[{0}] end,", col.idName, MimerexCol.AcId.FirstName.ToString(), MimerexCol.AcId.LastName.ToString());
                     }
                     else
                         // login without '@' goes to SamAccountName when AdGUID is present, otherwise to sPersonLogin
-                    if(col.id == 2) {
+                    if(col.id == (int)MimerexCol.AcId.Login) {
                         // Without an AdGUID column the test is always false, so the login always
                         // goes to sPersonLogin.
-                        string hasAdGuid = CsvColumns.ContainsKey(24) ? "i.[" + MimerexCol.AcId.AdGUID.ToString()+"] is not null" : "1=0";
+                        string hasAdGuid = CsvColumns.ContainsKey((int)MimerexCol.AcId.AdGUID) ? "i.[" + MimerexCol.AcId.AdGUID.ToString()+"] is not null" : "1=0";
                         vals += String.Format("case when isnull(i.[{0}],'') not like '%@%' and {1} then null else i.[{0}] end as sPersonLogin,",
                             col.idName, hasAdGuid);
                         vals += String.Format("case when isnull(i.[{0}],'') not like '%@%' and {1} then i.[{0}] else null end as SamAccountName,", col.idName, hasAdGuid);
@@ -877,19 +876,19 @@ group by i.Company", Program.TmpTable, includeNewUsers ? "" : "and i.PersonId is
             }
             // These defaults must be appended in the same order as the matching column names were
             // added to cols.
-            if(!CsvColumns.ContainsKey(10))
+            if(!CsvColumns.ContainsKey((int)MimerexCol.AcId.IsAccountDisabled))
             {
                 vals += "0,";
             }
-            if (!CsvColumns.ContainsKey(1))    //FullName missing => Compose from FirstName + LastName
+            if (!CsvColumns.ContainsKey((int)MimerexCol.AcId.FullName))    //FullName missing => Compose from FirstName + LastName
             {
                 vals += String.Format("i.{0}+' '+i.{1},", MimerexCol.AcId.FirstName.ToString(), MimerexCol.AcId.LastName.ToString());
             }
-            if (!CsvColumns.ContainsKey(25))    //bHidden
+            if (!CsvColumns.ContainsKey((int)MimerexCol.AcId.IsHidden))    //bHidden
             {
                 vals += "0,";
             }
-            if (!CsvColumns.ContainsKey(26))    //bPersonShared
+            if (!CsvColumns.ContainsKey((int)MimerexCol.AcId.IsShared))    //bPersonShared
             {
                 vals += "0,";
             }
@@ -931,7 +930,7 @@ where p.iPersonId is null", cols, vals, Program.TmpTable, KeyCol.WhereCondition)
                     else
                     if (col.innerId == MimerexCol.AcId.Login) //Login -> update bot sPersonLogin/SamAccountName if empty or '%@%' 
                     {                                       //              sPersonLogin/SamAccountName 
-                        string hasAdGuid = CsvColumns.ContainsKey(24) ? "or i.[" + MimerexCol.AcId.AdGUID.ToString() + "] is not null" : "";
+                        string hasAdGuid = CsvColumns.ContainsKey((int)MimerexCol.AcId.AdGUID) ? "or i.[" + MimerexCol.AcId.AdGUID.ToString() + "] is not null" : "";
                         // Login without '@', where the person has an AdGUID already or one in the
                         // CSV, moves to SamAccountName and clears sPersonLogin when that holds no
                         // '@'. Otherwise sPersonLogin takes the CSV value.
@@ -943,7 +942,7 @@ where p.iPersonId is null", cols, vals, Program.TmpTable, KeyCol.WhereCondition)
                         sQCols += string.Format("p.{0}=i.[{1}],", col.sqlname, col.idName);
                 }
             }
-            if (!CsvColumns.ContainsKey(1))    //FullName missing => Compose from FirstName + LastName
+            if (!CsvColumns.ContainsKey((int)MimerexCol.AcId.FullName))    //FullName missing => Compose from FirstName + LastName
             {
                 // This entry carries no trailing comma, so it must stay the last one added.
                 sQCols += string.Format("p.{0}=i.{1}+' '+i.{2}", MimerexSupportedCols[MimerexCol.AcId.FullName.ToString().ToLower()].sqlname, MimerexCol.AcId.FirstName.ToString(), MimerexCol.AcId.LastName.ToString());
@@ -962,7 +961,7 @@ from tPerson p
 where p.bPersonSystem=0
     and p.bPersonGuest=0
     AND p.PersonBehaviorId=1
-", Program.TmpTable, KeyCol.WhereCondition, CsvColumns.ContainsKey(11) ? "ac.iAccountId" : "p.liAccountId", sQCols);
+", Program.TmpTable, KeyCol.WhereCondition, CsvColumns.ContainsKey((int)MimerexCol.AcId.Company) ? "ac.iAccountId" : "p.liAccountId", sQCols);
             cmd.ExecuteNonQuery();
 
             UpdatePeopleByCSVCustom(cmd);
@@ -998,11 +997,10 @@ where p.bPersonSystem=0
 
         static Boolean CheckMissingIds()
         {
-            // 15 is ManagerID, 17 is DelegateID and 0 is ID. Links are resolved through the CSV
-            // ID, so it must be present.
-            if (CsvColumns.ContainsKey(15) || CsvColumns.ContainsKey(17))
+            // Links are resolved through the CSV ID, so it must be present.
+            if (CsvColumns.ContainsKey((int)MimerexCol.AcId.ManagerID) || CsvColumns.ContainsKey((int)MimerexCol.AcId.DelegateID))
             {
-                if (!CsvColumns.ContainsKey(0))
+                if (!CsvColumns.ContainsKey((int)MimerexCol.AcId.ID))
                 {
                     WriteRedLine(@"CSV contains 'ManagerID' or 'DelegateID' columns, but no 'ID' column.");
                     return false;
