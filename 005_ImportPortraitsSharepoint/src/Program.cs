@@ -119,7 +119,7 @@ name.
             if (progress) {
                 // The cursor returns to column 0 so the next percentage overwrites this one. For
                 // example, done 3 of count 12 gives 3/12*100 = 25, printed as "25%".
-                Console.Write(((int)((float)done / (float)count * 100)).ToString() + "%");
+                Console.Write(((int)((float)done / count * 100)).ToString() + "%");
                 Console.CursorLeft = 0;
             }
         }
@@ -195,11 +195,11 @@ name.
                 WriteRedLine(string.Format("Error: Missing parameter '{0}'", CmdLine[CmdParam.portalUrl].Name));
                 return 2;
             }
-            string tmp = CmdLine[CmdParam.portalUrl].Value;
+            string url = CmdLine[CmdParam.portalUrl].Value;
             // A trailing slash is removed so that appending "/_vti_bin/..." does not produce a
             // double slash.
-            if (tmp.LastIndexOf("/") == tmp.Length - 1) {
-                CmdLine[CmdParam.portalUrl].Value = tmp.Substring(0, tmp.Length - 1);
+            if (url.LastIndexOf("/") == url.Length - 1) {
+                CmdLine[CmdParam.portalUrl].Value = url.Substring(0, url.Length - 1);
             }
 
             // A username only makes forms or claims sign-in possible. The actual mode is decided
@@ -598,14 +598,14 @@ name.
                                         // "site/p_LThumb.jpg". Without a comma, or with a comma at
                                         // index 0, the whole string is used.
                                         int indexOf = pictureUrl.IndexOf(",");
-                                        string topicsUrl = pictureUrl.Substring(0, indexOf > 0 ? indexOf : pictureUrl.Length);
-                                        string smallTopicUrl = topicsUrl.Replace("MThumb", "LThumb");
+                                        string imageUrl = pictureUrl.Substring(0, indexOf > 0 ? indexOf : pictureUrl.Length);
+                                        string largeThumbUrl = imageUrl.Replace("MThumb", "LThumb");
 
                                         // One WebClient is shared across all users. It is rebuilt
                                         // only when a download fails, and then it is created for
                                         // the fallback URL.
                                         if (webClient == null) {
-                                            webClient = createNewWebClient(smallTopicUrl, client);
+                                            webClient = createNewWebClient(largeThumbUrl, client);
                                         }
                                         if (webClient == null) {
                                             WriteProgress(++done, count);
@@ -613,13 +613,13 @@ name.
                                         }
                                         // The LThumb variant is tried first. On failure, a fresh
                                         // client fetches the unchanged URL.
-                                        if (!TryDownloadPicture(webClient, title, ref profileBinary, ref hash, smallTopicUrl)) {
-                                            webClient = createNewWebClient(topicsUrl, client);
+                                        if (!TryDownloadPicture(webClient, title, ref profileBinary, ref hash, largeThumbUrl)) {
+                                            webClient = createNewWebClient(imageUrl, client);
                                             if (webClient == null) {
                                                 WriteProgress(++done, count);
                                                 continue;
                                             }
-                                            if (!TryDownloadPicture(webClient, title, ref profileBinary, ref hash, topicsUrl)) {
+                                            if (!TryDownloadPicture(webClient, title, ref profileBinary, ref hash, imageUrl)) {
                                                 // When both downloads fail, this user is skipped
                                                 // entirely. There is no DB lookup, no update and no
                                                 // progress step, so a stored portrait is left as it
@@ -633,7 +633,7 @@ name.
                                     //prioritize login
 
                                     Log(@"Finding user in DB...");
-                                    SqlCommand sql1 = null;
+                                    SqlCommand cmd = null;
                                     SqlDataReader reader = null;
                                     try {
                                         // The inner query unions the people found by login with
@@ -674,11 +674,11 @@ name.
                                             P.PersonPortraitHash IS NULL
                                         )       
                                     ;";
-                                        sql1 = new SqlCommand(querystring, con);
-                                        sql1.Parameters.Add("@UserLogin", SqlDbType.NVarChar, 255).Value = name; //login
-                                        sql1.Parameters.Add("@portraitHash", SqlDbType.NVarChar, 255).Value = hash;
-                                        sql1.Parameters.Add("@email", SqlDbType.NVarChar, 255).Value = emailVal;
-                                        reader = sql1.ExecuteReader();
+                                        cmd = new SqlCommand(querystring, con);
+                                        cmd.Parameters.Add("@UserLogin", SqlDbType.NVarChar, 255).Value = name; //login
+                                        cmd.Parameters.Add("@portraitHash", SqlDbType.NVarChar, 255).Value = hash;
+                                        cmd.Parameters.Add("@email", SqlDbType.NVarChar, 255).Value = emailVal;
+                                        reader = cmd.ExecuteReader();
 
                                         // as we have "top 1", there ca be only one usr
                                         if (reader.Read() && !reader.IsDBNull(0)) {
@@ -690,11 +690,11 @@ name.
                                             // same connection, because a connection without MARS
                                             // allows only one open reader or command at a time.
                                             reader.Close();
-                                            sql1.Dispose();
-                                            sql1 = null;
+                                            cmd.Dispose();
+                                            cmd = null;
 
                                             // and we update his PortraitURL
-                                            sql1 = new SqlCommand(@"
+                                            cmd = new SqlCommand(@"
                                             UPDATE
                                                 tPerson
                                             SET
@@ -711,19 +711,19 @@ name.
                                             // test matches this person again.
                                             if (profileBinary.Length == 0) {
                                                 // when no profile, store null value
-                                                sql1.Parameters.Add("@portrait", SqlDbType.VarBinary, 0).Value = DBNull.Value;
-                                                sql1.Parameters.Add("@portraitHash", SqlDbType.NVarChar, 255).Value = DBNull.Value;
+                                                cmd.Parameters.Add("@portrait", SqlDbType.VarBinary, 0).Value = DBNull.Value;
+                                                cmd.Parameters.Add("@portraitHash", SqlDbType.NVarChar, 255).Value = DBNull.Value;
                                             } else {
-                                                sql1.Parameters.Add("@portrait", SqlDbType.VarBinary, profileBinary.Length).Value = profileBinary;
-                                                sql1.Parameters.Add("@portraitHash", SqlDbType.NVarChar, 255).Value = hash;
+                                                cmd.Parameters.Add("@portrait", SqlDbType.VarBinary, profileBinary.Length).Value = profileBinary;
+                                                cmd.Parameters.Add("@portraitHash", SqlDbType.NVarChar, 255).Value = hash;
                                             }
 
-                                            sql1.Parameters.Add("@personId", SqlDbType.Int).Value = personId;
+                                            cmd.Parameters.Add("@personId", SqlDbType.Int).Value = personId;
 
-                                            sql1.ExecuteNonQuery();
+                                            cmd.ExecuteNonQuery();
 
-                                            sql1.Dispose();
-                                            sql1 = null;
+                                            cmd.Dispose();
+                                            cmd = null;
 
                                             Log(@"User picture updated");
                                         }
@@ -735,9 +735,9 @@ name.
                                             reader.Close();
                                             reader = null;
                                         }
-                                        if (sql1 != null) {
-                                            sql1.Dispose();
-                                            sql1 = null;
+                                        if (cmd != null) {
+                                            cmd.Dispose();
+                                            cmd = null;
                                         }
                                     }
 
@@ -781,9 +781,9 @@ name.
                 case loginType.forms365:
                     // For Office 365 a new claims sign-in is made against the picture URL itself,
                     // so each new client carries its own cookies.
-                    MsOnlineClaimsHelper smallClaimsHelper = new MsOnlineClaimsHelper(path, CmdLine[CmdParam.username].Value, CmdLine[CmdParam.password].Value);
-                    if (smallClaimsHelper.CookieContainer != null) {
-                        webClient = new WebClientEx(smallClaimsHelper.CookieContainer);
+                    MsOnlineClaimsHelper claimsHelper = new MsOnlineClaimsHelper(path, CmdLine[CmdParam.username].Value, CmdLine[CmdParam.password].Value);
+                    if (claimsHelper.CookieContainer != null) {
+                        webClient = new WebClientEx(claimsHelper.CookieContainer);
                         webClient.Headers.Add("user-agent", "Mozilla/4.0 (compatible; MSIE 6.0; Windows NT 5.2; .NET CLR 1.0.3705;)");
                     }
                     break;
