@@ -32,9 +32,9 @@ namespace Mimerex.ImportAD.Util
                 }
             }
 
-            CmdLineParameter tmp = new CmdLineParameter();
-            tmp.Name = param;
-            _cmdLineParams.Add(cmd, tmp);
+            CmdLineParameter newParam = new CmdLineParameter();
+            newParam.Name = param;
+            _cmdLineParams.Add(cmd, newParam);
         }
 
         /// <summary>
@@ -43,9 +43,9 @@ namespace Mimerex.ImportAD.Util
         /// </summary>
         public void AddMapParam(int cmd)
         {
-            MapCmdLineParameter tmp = new MapCmdLineParameter();
-            tmp.Name = "usermap";
-            _cmdLineParams.Add(cmd, tmp);
+            MapCmdLineParameter mapParam = new MapCmdLineParameter();
+            mapParam.Name = "usermap";
+            _cmdLineParams.Add(cmd, mapParam);
         }
 
         //PARSING
@@ -61,18 +61,18 @@ namespace Mimerex.ImportAD.Util
                 if(arg.Length > 0 && (arg[0] == '-' || arg[0] == '/'))
                 {
                     bool found = false;
-                    String arg2 = arg.Substring(1);
+                    String paramName = arg.Substring(1);
                     foreach(CmdLineParameter param in _cmdLineParams.Values)
                     {
                         // Name matching is ordinal and case-sensitive, so "-Help" does not match
                         // "help".
-                        if(arg2.CompareTo(param.Name) == 0)
+                        if(paramName.CompareTo(param.Name) == 0)
                         {
                             // The map switch always reports false here, which lets "-usermap"
                             // appear any number of times.
                             if ( param.IsPresent == true)
                             {
-                                throw new CmdLineException(String.Format("Error: multiple definition of '{0}'", arg2));
+                                throw new CmdLineException(String.Format("Error: multiple definition of '{0}'", paramName));
                             }
                             param.IsPresent = true;
                             cmdParam = param;
@@ -82,7 +82,7 @@ namespace Mimerex.ImportAD.Util
                     }
                     if(!found)
                     {
-                        throw new CmdLineException(String.Format("Error: unknown parameter '{0}'", arg2));
+                        throw new CmdLineException(String.Format("Error: unknown parameter '{0}'", paramName));
                     }
                 }
                 else
