@@ -10,7 +10,7 @@ namespace Mimerex
 
         public static bool CheckDbVersion(SqlConnection con, out string errMsg)
         {
-            string sV = "";
+            string dbVersion = "";
             using (var cmd = new SqlCommand("SELECT * FROM tDb", con))
             using (var reader = cmd.ExecuteReader())
             {
@@ -20,14 +20,14 @@ namespace Mimerex
                 // A value of 100 means the text Version column holds the real version. Any other
                 // number is compared as its decimal string.
                 if (iDbVersion == 100)
-                    sV = reader["Version"].ToString();
+                    dbVersion = reader["Version"].ToString();
                 else
-                    sV = string.Format("{0}", iDbVersion);
+                    dbVersion = string.Format("{0}", iDbVersion);
             }
             // The comparison is exact and case-sensitive.
-            if (sV != CurrentGarteMex)
+            if (dbVersion != CurrentGarteMex)
             {
-                errMsg = string.Format("Error: Database is version {0}, program requires version {1}", sV, CurrentGarteMex);
+                errMsg = string.Format("Error: Database is version {0}, program requires version {1}", dbVersion, CurrentGarteMex);
                 return false;
             }
 
